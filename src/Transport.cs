@@ -60,14 +60,14 @@ internal static class TransportDiagnostics
 
     internal static void Record(
         string profile, string stage, string outcome, int? hresult = null,
-        int? attempt = null, int? count = null, long? durationMs = null,
-        long? remainingMs = null)
+        int? attempt = null, int? candidateCount = null, long? elapsedMilliseconds = null,
+        long? remainingMilliseconds = null)
     {
         lock (Gate)
         {
             Events.Enqueue(new TransportDiagnostic(++sequence, DateTimeOffset.UtcNow,
                 profile, stage, outcome, hresult.HasValue ? $"0x{hresult.Value:X8}" : null,
-                attempt, count, durationMs, remainingMs));
+                attempt, candidateCount, elapsedMilliseconds, remainingMilliseconds));
             while (Events.Count > 128)
                 Events.Dequeue();
         }

@@ -111,5 +111,6 @@ internal static class RfcommProbe
 internal sealed class MapSendException : Exception
 {
     public MapSendException(string code, string message) : base(message) => Code = code;
+    public MapSendException(string code, string message, Exception inner) : base(message, inner) => Code = code;
     public string Code { get; }
 }
