@@ -56,7 +56,7 @@ internal static class PbapContactClient
             }
 
             var response = await MapMessageClient.ExchangeAsync(socket, BuildConnect(), "PBAP connection");
-            MapMessageClient.RequireSuccess(response, "opening iPhone contacts");
+            ObexResponsePolicy.RequireSuccess(response.Code, "opening iPhone contacts", "pbap");
             var connectionId = MapMessageClient.ReadConnectionId(response.Payload)
                 ?? throw new MapSendException("pbap_protocol_error", "The iPhone did not return a PBAP connection identifier.");
 
@@ -67,7 +67,7 @@ internal static class PbapContactClient
             firstPacket.AddRange(MapMessageClient.UnicodeHeader(0x01, "telecom/pb.vcf"));
             firstPacket.AddRange(MapMessageClient.ByteSequenceHeader(0x4C, [0x04, 0x02, 0x03, 0xE8, 0x07, 0x01, 0x01]));
             var body = await MapMessageClient.GetBodyAsync(socket, connectionId, firstPacket, "reading the iPhone phonebook");
-            var contacts = ParseVCards(Encoding.UTF8.GetString(body));
+            var contacts = PhonebookParser.Parse(Encoding.UTF8.GetString(body));
 
             try
             {
