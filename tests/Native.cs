@@ -68,7 +68,7 @@ internal sealed class Native : IAsyncDisposable
         writer = new StreamWriter(pipe) { AutoFlush = true };
     }
 
-    internal Task<JsonElement?> SendAsync(string type, object? payload = null) => SendLineAsync(JsonSerializer.Serialize(new { id = type, type, payload }));
+    internal Task<JsonElement> SendAsync(string type, object? payload = null) => SendAsync(new { id = type, type, payload });
 
     internal async Task<JsonElement> SendAsync(object request) => (await SendLineAsync(JsonSerializer.Serialize(request)))!.Value;
 
@@ -101,9 +101,5 @@ internal static class Responses
     internal static JsonElement Result(this JsonElement response) =>
         response.GetProperty("ok").GetBoolean() ? response.GetProperty("result") : throw new Xunit.Sdk.XunitException(response.ToString());
 
-    internal static JsonElement Result(this JsonElement? response) => response!.Value.Result();
-
     internal static string? Error(this JsonElement response) => response.GetProperty("error").GetProperty("code").GetString();
-
-    internal static string? Error(this JsonElement? response) => response!.Value.Error();
 }

@@ -7,7 +7,7 @@ public class PipeSessionTests
     {
         await using (var native = await Native.ServeAsync(new { }, hello: false))
         {
-            Assert.Equal("invalid_json", (await native.SendLineAsync("{not json")).Error());
+            Assert.Equal("invalid_json", (await native.SendLineAsync("{not json"))!.Value.Error());
 
             var hello = await native.SendAsync(new { id = "h1", type = "hello", token = Native.Token });
             Assert.Equal("h1", hello.GetProperty("id").GetString());
