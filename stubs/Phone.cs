@@ -137,7 +137,7 @@ internal static class Phone
                 && (headers.GetValueOrDefault((byte)0x49) ?? headers.GetValueOrDefault((byte)0x48)) is { } pushed)
                 reply = Packet(0xA0, Header(0x01, Encoding.BigEndianUnicode.GetBytes(Store(phone, Encoding.UTF8.GetString(pushed)) + "\0")));
             else
-                reply = Packet(opcode is 0x82 or 0x83 ? (byte)0xC0 : (byte)0xD1);
+                reply = Packet(opcode == 0x82 ? (byte)0xC0 : (byte)0xD1);
             await stream.WriteAsync(reply);
         }
     }
