@@ -17,8 +17,6 @@ internal sealed class Native : IAsyncDisposable
 
     private Native(Process process) => this.process = process;
 
-    internal List<JsonElement> Progress { get; } = [];
-
     internal static string Describe(object description)
     {
         var file = Path.Combine(Path.GetTempPath(), $"continuum-standin-{Guid.NewGuid():N}.json");
@@ -72,7 +70,7 @@ internal sealed class Native : IAsyncDisposable
 
     internal async Task<JsonElement> SendAsync(object request) => (await SendLineAsync(JsonSerializer.Serialize(request)))!.Value;
 
-    // Returns the final response, keeping progress lines; null when the server closed the connection.
+    // Returns the final response, past any progress lines; null when the server closed the connection.
     internal async Task<JsonElement?> SendLineAsync(string line)
     {
         await writer!.WriteLineAsync(line);
@@ -80,7 +78,6 @@ internal sealed class Native : IAsyncDisposable
         {
             var response = JsonDocument.Parse(answer).RootElement;
             if (!response.TryGetProperty("partial", out _)) return response;
-            Progress.Add(response);
         }
         return null;
     }
