@@ -47,6 +47,10 @@ public class BluetoothJobTests
     public async Task SentMessageComesBackInSentWithItsBodyBesideTheInbox()
     {
         var inbox = new { handle = "01", folder = "inbox", subject = "Hi", datetime = "20261209T081500", senderAddressing = "+15550100", body = "See you at nine." };
+        // 250 listed messages of 255-character subjects: the listing comes in more than one packet.
+        var subject = string.Concat(Enumerable.Repeat("See you at nine. ", 15));
+        await using (var busy = await Native.ServeAsync(Phone("busy", ["1132"], new { messages = Enumerable.Range(0, 250).Select(index => inbox with { handle = $"{index:X4}", subject = subject }) })))
+            Assert.Equal(250, (await busy.SendAsync("messages.sync")).Result().GetProperty("messages").GetArrayLength());
         await using var native = await Native.ServeAsync(Phone("map", ["1132"], new { messages = new[] { inbox } }));
 
         var sent = (await native.SendAsync("message.send", new { recipient = "+1 (555) 0100", body = "Agenda:\nEND:MSG\nthen lunch" })).Result();
@@ -69,7 +73,7 @@ public class BluetoothJobTests
         var vcards = "BEGIN:VCARD\r\nVERSION:3.0\r\nNOTE:Met at the fair\r\nN:Rivera;Sam;;;\r\nNICKNAME:Sammy\r\n"
             + "item1.TEL;type=pref:+1 555 0100\r\nitem1.X-ABLabel:mobile\r\nEMAIL;type=INTERNET:sam@example.com\r\n"
             + $"ORG:Acme;Sales\r\nTITLE:Engineer\r\nPHOTO;ENCODING=b;TYPE=PNG:{folded}\r\nEND:VCARD\r\n"
-            + "BEGIN:VCARD\r\nVERSION:3.0\r\nFN:Ana\r\nTEL;TYPE=HOME:0044 20 7946 0000\r\nEND:VCARD\r\n";
+            + "BEGIN:VCARD\r\nVERSION:3.0\r\nFN;CHARSET=UTF-8;ENCODING=QUOTED-PRINTABLE:Ana Mu=C3=B1oz\r\nTEL;TYPE=HOME:0044 20 7946 0000\r\nEND:VCARD\r\n";
         await using var native = await Native.ServeAsync(Phone("pbap", ["112F"], new { contacts = vcards }));
 
         var contacts = (await native.SendAsync("contacts.sync")).Result().GetProperty("contacts");
@@ -82,6 +86,7 @@ public class BluetoothJobTests
         Assert.Equal("Engineer", sam.GetProperty("title").GetString());
         Assert.Equal("data:image/png;base64," + photo, sam.GetProperty("photo").GetString());
         Assert.Equal("00442079460000", contacts[1].GetProperty("numbers")[0].GetString());
+        Assert.Equal("Ana Muñoz", contacts[1].GetProperty("name").GetString());
     }
 
     [Fact]

@@ -97,7 +97,7 @@ internal static class PhonebookParser
     {
         value = value.Replace("\\,", ",").Replace("\\;", ";").Replace("\\n", "\n", StringComparison.OrdinalIgnoreCase);
         if (!value.Contains('=')) return value;
-        try { return Encoding.UTF8.GetString(Convert.FromHexString(value.Replace("=\n", string.Empty, StringComparison.Ordinal).Replace("=", string.Empty, StringComparison.Ordinal))); }
+        try { return Regex.Replace(value.Replace("=\n", string.Empty, StringComparison.Ordinal), "(=[0-9A-Fa-f]{2})+", encoded => Encoding.UTF8.GetString(Convert.FromHexString(encoded.Value.Replace("=", string.Empty, StringComparison.Ordinal)))); }
         catch { return value; }
     }
 

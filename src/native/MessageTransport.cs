@@ -130,7 +130,7 @@ internal sealed class SessionBodyCache
     }
 
     // Reads at most maximumNewReads bodies through the supplied reader and
-    // uses stored bodies for the rest of the listing.
+    // uses stored bodies, where there are any, for the rest of the listing.
     internal async Task<List<T>> HydrateAsync<T>(
         IReadOnlyList<T> listing, Func<T, string> key,
         Func<T, Task<string>> read, Func<T, string, T> withBody,
@@ -144,7 +144,7 @@ internal sealed class SessionBodyCache
             var message = listing[index];
             var item = key(message);
             var stored = entries.TryGetValue(item, out var current);
-            if (stored) result[index] = withBody(message, current!.Body);
+            result[index] = stored ? withBody(message, current!.Body) : message;
             if (stored && clock() - current!.At < 300_000) continue;
             pending.Add((index, item, stored));
         }

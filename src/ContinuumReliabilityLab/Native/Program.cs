@@ -123,10 +123,12 @@ internal static class Program
                     await WriteAsync(writer, IpcResponse.Success(request.Id, await BluetoothConnectionProbe.CaptureAsync()));
                     break;
                 case "phone.transport.discover":
-                    await WriteAsync(writer, IpcResponse.Success(request.Id, await PhoneTransportBroker.DiscoverAsync()));
+                    try { await WriteAsync(writer, IpcResponse.Success(request.Id, await PhoneTransportBroker.DiscoverAsync())); }
+                    catch (Exception e) { await WriteAsync(writer, IpcResponse.Failure(request.Id, "phone_transport_discover_failed", e.Message)); }
                     break;
                 case "phone.transport.register":
-                    await WriteAsync(writer, IpcResponse.Success(request.Id, await PhoneTransportBroker.RegisterAndEnumerateAsync()));
+                    try { await WriteAsync(writer, IpcResponse.Success(request.Id, await PhoneTransportBroker.RegisterAndEnumerateAsync())); }
+                    catch (Exception e) { await WriteAsync(writer, IpcResponse.Failure(request.Id, "phone_transport_register_failed", e.Message)); }
                     break;
                 case "profile.capabilities":
                     await WriteAsync(writer, IpcResponse.Success(request.Id, new
@@ -195,14 +197,17 @@ internal static class Program
                 case "call.answer":
                     try { await WriteAsync(writer, IpcResponse.Success(request.Id, await HfpCallClient.ExecuteAsync("answer", null))); }
                     catch (MapSendException e) { await WriteAsync(writer, IpcResponse.Failure(request.Id, e.Code, e.Message)); }
+                    catch (Exception e) { await WriteAsync(writer, IpcResponse.Failure(request.Id, "call_control_failed", e.Message)); }
                     break;
                 case "call.end":
                     try { await WriteAsync(writer, IpcResponse.Success(request.Id, await HfpCallClient.ExecuteAsync("end", null))); }
                     catch (MapSendException e) { await WriteAsync(writer, IpcResponse.Failure(request.Id, e.Code, e.Message)); }
+                    catch (Exception e) { await WriteAsync(writer, IpcResponse.Failure(request.Id, "call_control_failed", e.Message)); }
                     break;
                 case "call.reject":
                     try { await WriteAsync(writer, IpcResponse.Success(request.Id, await HfpCallClient.ExecuteAsync("reject", null))); }
                     catch (MapSendException e) { await WriteAsync(writer, IpcResponse.Failure(request.Id, e.Code, e.Message)); }
+                    catch (Exception e) { await WriteAsync(writer, IpcResponse.Failure(request.Id, "call_control_failed", e.Message)); }
                     break;
                 case "call.status":
                     try { await WriteAsync(writer, IpcResponse.Success(request.Id, PhoneTransportBroker.GetCallStatus())); }

@@ -323,14 +323,8 @@ internal static class MapMessageClient
             ByteSequenceHeader(0x4C, [0x01, 0x02, 0x00, 0x32, 0x02, 0x02, 0x00, 0x00, 0x13,
                 0x01, 0xFF]));
 
-        int length = 3 + headers.Count;
-        var response = await ExchangeAsync(
-            socket,
-            [0x83, (byte)(length >> 8), (byte)length, .. headers],
-            $"reading {folder} listing");
-
-        RequireSuccess(response, $"reading {folder} listing");
-        var xmlBytes = ReadBodyHeaders(response.Payload);
+        var xmlBytes = await GetBodyAsync(
+            socket, connectionId, headers, $"reading {folder} listing");
         if (xmlBytes.Length == 0) return [];
 
         try
