@@ -33,13 +33,13 @@ internal static class BluetoothConnectionProbe
 
     public static async Task<object> CaptureAsync()
     {
-        var hfpCapable = false;
+        var appleUsbAttached = false;
         try
         {
             using var searcher = new ManagementObjectSearcher(
                 "SELECT PNPDeviceID FROM Win32_PnPEntity WHERE PNPDeviceID LIKE 'USB\\\\VID_05AC%'"
             );
-            hfpCapable = searcher.Get().Cast<ManagementObject>().Any();
+            appleUsbAttached = searcher.Get().Cast<ManagementObject>().Any();
         }
         catch
         {
@@ -66,14 +66,14 @@ internal static class BluetoothConnectionProbe
             }
 
             // Windows' consolidated AEP battery property. Always preferred.
-            var consolidated = ReadInteger(info, "System.Devices.BatteryLife");
+            var battery = ReadInteger(info, "System.Devices.BatteryLife");
 
             // GATT Battery Level fallback when the consolidated property is missing.
-            if (!consolidated.HasValue)
+            if (!battery.HasValue)
             {
                 try
                 {
-                    consolidated = await ReadGattBatteryLevelAsync(info.Name);
+                    battery = await ReadGattBatteryLevelAsync(info.Name);
                 }
                 catch
                 {
@@ -82,14 +82,14 @@ internal static class BluetoothConnectionProbe
 
             // Hands-free battery report, only for a connected device.
             if (
-                !consolidated.HasValue
+                !battery.HasValue
                 && (device?.ConnectionStatus == BluetoothConnectionStatus.Connected
                     || ReadBoolean(info, "System.Devices.Aep.IsConnected"))
             )
             {
                 try
                 {
-                    consolidated = await HfpCallClient.ReadBatteryLevelAsync();
+                    battery = await HfpCallClient.ReadBatteryLevelAsync();
                 }
                 catch
                 {
@@ -109,16 +109,16 @@ internal static class BluetoothConnectionProbe
                     deviceAddress = device is null
                         ? null
                         : device.BluetoothAddress.ToString("X12"),
-                    battery = consolidated,
+                    battery,
                     batteryPlusCharging =
                         (ReadNullableBoolean(info, "System.Devices.BatteryPlusCharging")
-                            ?? false) || hfpCapable,
-                    transport = hfpCapable
+                            ?? false) || appleUsbAttached,
+                    transport = appleUsbAttached
                         ? "usb"
                         : ReadNullableBoolean(info, "System.Devices.BatteryPlusCharging") == true
                             ? "wireless-report"
                             : null,
-                    hfpReported = hfpCapable,
+                    hfpReported = appleUsbAttached,
                     error,
                 }
             );
@@ -147,12 +147,12 @@ internal static class BluetoothConnectionProbe
                 error = $"0x{ex.HResult:X8}: {ex.Message}";
             }
 
-            var consolidated = ReadInteger(info, "System.Devices.BatteryLife");
-            if (!consolidated.HasValue)
+            var battery = ReadInteger(info, "System.Devices.BatteryLife");
+            if (!battery.HasValue)
             {
                 try
                 {
-                    consolidated = await ReadGattBatteryLevelAsync(info.Name);
+                    battery = await ReadGattBatteryLevelAsync(info.Name);
                 }
                 catch
                 {
@@ -172,16 +172,16 @@ internal static class BluetoothConnectionProbe
                     deviceAddress = device is null
                         ? null
                         : device.BluetoothAddress.ToString("X12"),
-                    battery = consolidated,
+                    battery,
                     batteryPlusCharging =
                         (ReadNullableBoolean(info, "System.Devices.BatteryPlusCharging")
-                            ?? false) || hfpCapable,
-                    transport = hfpCapable
+                            ?? false) || appleUsbAttached,
+                    transport = appleUsbAttached
                         ? "usb"
                         : ReadNullableBoolean(info, "System.Devices.BatteryPlusCharging") == true
                             ? "wireless-report"
                             : null,
-                    hfpReported = hfpCapable,
+                    hfpReported = appleUsbAttached,
                     source = "bluetooth-le",
                     error,
                 }

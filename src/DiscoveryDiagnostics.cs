@@ -10,7 +10,7 @@ internal static class DiscoveryDiagnostics
         Func<Task<T>> operation,
         Func<T, string> outcome,
         RecoveryDeadline deadline,
-        Func<T, int>? countFormatter = null)
+        Func<T, int>? count = null)
     {
         var clock = Stopwatch.StartNew();
         try
@@ -20,7 +20,7 @@ internal static class DiscoveryDiagnostics
                 profile,
                 stage,
                 outcome(value),
-                candidateCount: countFormatter?.Invoke(value),
+                candidateCount: count?.Invoke(value),
                 elapsedMilliseconds: clock.ElapsedMilliseconds,
                 remainingMilliseconds: Math.Max(0, (long)deadline.Remaining.TotalMilliseconds));
             return value;

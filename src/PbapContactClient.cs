@@ -96,13 +96,13 @@ internal static class PbapContactClient
     {
         text = Regex.Replace(text.Replace("\r\n", "\n").Replace('\r', '\n'), "\n[ \\t]", "");
         var result = new List<Contact>();
-        foreach (var raw in text.Split("BEGIN:VCARD", StringSplitOptions.RemoveEmptyEntries))
+        foreach (var block in text.Split("BEGIN:VCARD", StringSplitOptions.RemoveEmptyEntries))
         {
             string? name = null, email = null, company = null, title = null, photo = null;
             var numbers = new List<string>();
-            foreach (var raw2 in raw.Split('\n'))
+            foreach (var raw in block.Split('\n'))
             {
-                var line = raw2.Trim();
+                var line = raw.Trim();
                 var colon = line.IndexOf(':');
                 if (colon < 0) continue;
                 var field = line[..colon];

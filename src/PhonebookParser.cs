@@ -68,8 +68,8 @@ internal static class PhonebookParser
     }
     private static string PropertyName(string key)
     {
-        var colon = key.Split(';')[0];
-        return colon.Split('.').Last().ToUpperInvariant();
+        var groupedName = key.Split(';')[0];
+        return groupedName.Split('.').Last().ToUpperInvariant();
     }
 
     internal static void RecordShape(byte[] bytes, string text, int parsedCount)

@@ -57,7 +57,7 @@ internal static class RfcommServiceResolver
                     cacheMode), timeoutSeconds, deadline),
                 result => result.Error.ToString(),
                 deadline: deadline,
-                countFormatter: result => result.Services.Count);
+                count: result => result.Services.Count);
             if (fetch.Error != BluetoothError.Success)
             {
                 foreach (var candidate in fetch.Services) candidate.Dispose();
@@ -79,13 +79,13 @@ internal static class RfcommServiceResolver
         {
             throw;
         }
-        catch (Exception firstError)
+        catch (Exception error)
         {
             TransportDiagnostics.Record(profile, "sdp-failure",
-                firstError is TimeoutException ? "timeout" : "windows-error",
-                TransportRecoveryPolicy.NativeHresult(firstError));
-            if (firstError.HResult == unchecked((int)0x80070005))
-                throw TransportRecoveryPolicy.Wrap(profile, firstError);
+                error is TimeoutException ? "timeout" : "windows-error",
+                TransportRecoveryPolicy.NativeHresult(error));
+            if (error.HResult == unchecked((int)0x80070005))
+                throw TransportRecoveryPolicy.Wrap(profile, error);
             if (deadline.Remaining <= TimeSpan.Zero) throw;
             return null;
         }
@@ -125,10 +125,10 @@ internal static class RfcommServiceResolver
                 candidates.Add(new CachedClassicDevice(address, lastConnected));
             }
         }
-        catch (Exception firstError)
+        catch (Exception error)
         {
             TransportDiagnostics.Record(profile, "identity-cache", "windows-error",
-                TransportRecoveryPolicy.NativeHresult(firstError));
+                TransportRecoveryPolicy.NativeHresult(error));
             return Array.Empty<ulong>();
         }
         return candidates.OrderByDescending(candidate => candidate.LastConnected)
@@ -176,7 +176,7 @@ internal static class RfcommServiceResolver
                 BluetoothDevice.GetDeviceSelectorFromPairingState(true)), 2, deadline),
             _ => "completed",
             deadline: deadline,
-            countFormatter: items => items.Count))
+            count: items => items.Count))
             .Where(item => item.Name.Contains("iPhone", StringComparison.OrdinalIgnoreCase)).ToArray();
         TransportDiagnostics.Record(profile, "classic-filter", "matched",
             candidateCount: classicCandidates.Length);
@@ -223,7 +223,7 @@ internal static class RfcommServiceResolver
                 2, deadline),
             _ => "completed",
             deadline: deadline,
-            countFormatter: items => items.Count)).Select(device => device.Name)
+            count: items => items.Count)).Select(device => device.Name)
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
         var cachedAddresses = CachedIPhoneAddresses(serviceUuid, pairedNames, profile).ToArray();
         TransportDiagnostics.Record(profile, "identity-cache", "matched",
@@ -275,7 +275,7 @@ internal static class RfcommServiceResolver
                 RfcommDeviceService.GetDeviceSelector(serviceId)), 2, deadline),
             _ => "completed",
             deadline: deadline,
-            countFormatter: items => items.Count);
+            count: items => items.Count);
         foreach (var candidate in allMatches)
         {
             try
