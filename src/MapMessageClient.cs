@@ -113,10 +113,9 @@ internal static class MapMessageClient
             await SetFolderAsync(socket, connectionId.Value, "msg");
 
             var messages = new List<MapListingMessage>();
-            var folders = messages;
-            folders.AddRange(await GetListingAsync(
+            messages.AddRange(await GetListingAsync(
                 socket, connectionId.Value, "inbox", "incoming"));
-            folders.AddRange(await GetListingAsync(
+            messages.AddRange(await GetListingAsync(
                 socket, connectionId.Value, "sent", "outgoing"));
 
             for (int i = 0; i < messages.Count; i++)
@@ -417,7 +416,7 @@ internal static class MapMessageClient
             if (body.Length > 32L * 1024 * 1024)
                 throw new MapSendException(
                     "obex_transfer_too_large",
-                    $"The iPhone returned more than {32} MB while {stage}.");
+                    $"The iPhone returned more than 32 MB while {stage}.");
 
             if (response.Code == 0xA0)
                 return body.ToArray();

@@ -18,10 +18,9 @@ internal static class RfcommProbe
 
     public static async Task<object> CaptureAsync()
     {
-        var captured = DateTimeOffset.UtcNow;
         return new
         {
-            capturedAt = captured,
+            capturedAt = DateTimeOffset.UtcNow,
             map = await ProbeAsync("map", MapMas, MapTarget),
             pbap = await ProbeAsync("pbap", PbapPse, PbapTarget)
         };

@@ -26,7 +26,7 @@ internal static class RfcommServiceResolver
         }
         catch (TimeoutException)
         {
-            try { ((Windows.Foundation.IAsyncInfo)operation).Cancel(); } catch { }
+            try { operation.Cancel(); } catch { }
             _ = task.ContinueWith(completed =>
             {
                 if (completed.Status == TaskStatus.RanToCompletion && completed.Result is IDisposable disposable)
@@ -219,7 +219,7 @@ internal static class RfcommServiceResolver
             profile,
             "ble-enumeration",
             () => WithTimeoutAsync(DeviceInformation.FindAllAsync(
-                Windows.Devices.Bluetooth.BluetoothLEDevice.GetDeviceSelectorFromPairingState(true)),
+                BluetoothLEDevice.GetDeviceSelectorFromPairingState(true)),
                 2, deadline),
             _ => "completed",
             deadline: deadline,
