@@ -1,7 +1,6 @@
 using System.IO.Pipes;
 using System.Text;
 using System.Text.Json;
-using Windows.Media.Control;
 
 namespace Continuum.Native;
 

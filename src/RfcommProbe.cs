@@ -1,4 +1,3 @@
-using System.Runtime.InteropServices.WindowsRuntime;
 using System.Text.Json.Nodes;
 using Windows.Devices.Bluetooth.Rfcomm;
 using Windows.Devices.Enumeration;

@@ -72,12 +72,6 @@ namespace Windows.Devices.Bluetooth
     }
 }
 
-namespace Windows.Devices.Bluetooth.Advertisement
-{
-    // Named by a using in Transport.cs; the stand-in has nothing of it.
-    internal static class Namespace;
-}
-
 namespace Windows.Devices.Bluetooth.Rfcomm
 {
     public sealed class RfcommServiceId

@@ -51,15 +51,3 @@ namespace System
         public static TaskAwaiter GetAwaiter(this IAsyncAction action) => action.AsTask().GetAwaiter();
     }
 }
-
-namespace Windows.Media.Control
-{
-    // Named by a using in Program.cs; the stand-in has nothing of it.
-    internal static class Namespace;
-}
-
-namespace System.Runtime.InteropServices.WindowsRuntime
-{
-    // Named by usings in RfcommProbe.cs and RfcommServiceResolver.cs; the stand-in has nothing of it.
-    internal static class Namespace;
-}
