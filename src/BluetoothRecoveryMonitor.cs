@@ -34,11 +34,11 @@ internal sealed class BluetoothRecoveryMonitor : IDisposable
         }
         Add("map", () => DeviceInformation.CreateWatcher(
             RfcommDeviceService.GetDeviceSelector(
-                RfcommServiceId.FromUuid(Guid.Parse("00001132-0000-1000-8000-00805f9b34fb"))),
+                RfcommServiceId.FromUuid(MapMessageClient.MapMas)),
             Registration.Properties));
         Add("pbap", () => DeviceInformation.CreateWatcher(
             RfcommDeviceService.GetDeviceSelector(
-                RfcommServiceId.FromUuid(Guid.Parse("0000112f-0000-1000-8000-00805f9b34fb"))),
+                RfcommServiceId.FromUuid(PbapContactClient.PbapPse)),
             Registration.Properties));
         Add("bluetooth", () => DeviceInformation.CreateWatcher(
             BluetoothDevice.GetDeviceSelectorFromPairingState(true),

@@ -11,7 +11,7 @@ namespace Continuum.Native;
 
 internal static class MapMessageClient
 {
-    private static readonly Guid MapMas = Guid.Parse(
+    internal static readonly Guid MapMas = Guid.Parse(
         "00001132-0000-1000-8000-00805f9b34fb");
 
     private static readonly byte[] MapTarget =

@@ -14,7 +14,7 @@ namespace Continuum.Native;
 /// </summary>
 internal static class PbapContactClient
 {
-    private static readonly Guid PbapPse = Guid.Parse("0000112f-0000-1000-8000-00805f9b34fb");
+    internal static readonly Guid PbapPse = Guid.Parse("0000112f-0000-1000-8000-00805f9b34fb");
     private static readonly byte[] PbapTarget = Convert.FromHexString("796135F0F0C511D809660800200C9A66");
     private static readonly SemaphoreSlim Gate = new(1, 1);
 

@@ -141,7 +141,7 @@ internal static class RfcommServiceResolver
         ulong? selectedAddress = null)
     {
         deadline ??= new RecoveryDeadline(TimeSpan.FromSeconds(10));
-        var profile = serviceUuid == Guid.Parse("0000112f-0000-1000-8000-00805f9b34fb")
+        var profile = serviceUuid == PbapContactClient.PbapPse
             ? "pbap" : "map";
         var serviceId = RfcommServiceId.FromUuid(serviceUuid);
         if (selectedAddress != null)
