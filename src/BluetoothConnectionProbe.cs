@@ -37,7 +37,7 @@ internal static class BluetoothConnectionProbe
         try
         {
             using var searcher = new ManagementObjectSearcher(
-                "SELECT PNPDeviceID FROM Win32_PnPEntity WHERE PNPDeviceID LIKE 'USB\\\\VID_05AC%'"
+                "SELECT PNPDeviceID FROM Win32_PnPEntity WHERE PNPDeviceID LIKE 'USB\\\\VID_05AC&PID_12%'"
             );
             appleUsbAttached = searcher.Get().Cast<ManagementObject>().Any();
         }
@@ -89,7 +89,7 @@ internal static class BluetoothConnectionProbe
             {
                 try
                 {
-                    battery = await HfpCallClient.ReadBatteryLevelAsync();
+                    battery = await HfpCallClient.ReadBatteryLevelAsync(device?.BluetoothAddress);
                 }
                 catch
                 {
@@ -226,8 +226,8 @@ internal static class BluetoothConnectionProbe
 
     /// <summary>
     /// Reads the standard BLE Battery Service (0x180F) Battery Level (0x2A19)
-    /// from paired LE devices that match the given name or are iPhones, returning
-    /// the first value that is read successfully.
+    /// from paired LE devices that match the given name, returning the first value
+    /// that is read successfully.
     /// </summary>
     private static async Task<int?> ReadGattBatteryLevelAsync(string deviceName)
     {
@@ -236,7 +236,6 @@ internal static class BluetoothConnectionProbe
         );
         foreach (var item in le.Where(item =>
             item.Name.Equals(deviceName, StringComparison.OrdinalIgnoreCase)
-            || item.Name.Contains("iPhone", StringComparison.OrdinalIgnoreCase)
         ))
         {
             var ble = await BluetoothLEDevice.FromIdAsync(item.Id);
@@ -289,6 +288,9 @@ internal static class BluetoothConnectionProbe
                         service.Dispose();
                     }
                 }
+            }
+            catch (TimeoutException)
+            {
             }
             finally
             {

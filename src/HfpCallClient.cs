@@ -10,7 +10,7 @@ internal static class HfpCallClient
     private static readonly Guid HandsFreeAudioGateway = Guid.Parse("0000111f-0000-1000-8000-00805f9b34fb");
     private static readonly SemaphoreSlim Gate = new(1, 1);
 
-    public static async Task<int?> ReadBatteryLevelAsync()
+    public static async Task<int?> ReadBatteryLevelAsync(ulong? address)
     {
         await Gate.WaitAsync();
         try
@@ -22,7 +22,9 @@ internal static class HfpCallClient
                 try
                 {
                     service = await RfcommDeviceService.FromIdAsync(device.Id);
-                    if (service != null) break;
+                    if (service != null && service.Device.BluetoothAddress == address) break;
+                    service?.Dispose();
+                    service = null;
                 }
                 catch { }
             }
