@@ -101,7 +101,7 @@ internal static class PhoneTransportBroker {
     watcher.EnumerationCompleted += (_, _) => completed.TrySetResult(true);
     watcher.Stopped += (_, _) => completed.TrySetResult(false);
     watcher.Start();
-    await completed.Task.WaitAsync(TimeSpan.FromSeconds(12));
+    try { await completed.Task.WaitAsync(TimeSpan.FromSeconds(12)); } catch (TimeoutException) { }
     watcher.Stop();
     var lines = new List<object>();
     foreach (var id in lineIds.Distinct()) {
@@ -121,7 +121,7 @@ internal static class PhoneTransportBroker {
     watcher.EnumerationCompleted += (_, _) => completed.TrySetResult(true);
     watcher.Stopped += (_, _) => completed.TrySetResult(false);
     watcher.Start();
-    await completed.Task.WaitAsync(TimeSpan.FromSeconds(8));
+    try { await completed.Task.WaitAsync(TimeSpan.FromSeconds(8)); } catch (TimeoutException) { }
     watcher.Stop();
     foreach (var id in lineIds.Distinct()) {
       var line = await PhoneLine.FromIdAsync(id);
