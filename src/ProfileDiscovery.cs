@@ -12,7 +12,8 @@ internal static class ProfileDiscovery {
     var devices = new List<PnpDevice>();
     try {
       using var searcher = new ManagementObjectSearcher("SELECT Name, Status, PNPDeviceID, Service FROM Win32_PnPEntity WHERE Name IS NOT NULL");
-      foreach (ManagementObject item in searcher.Get()) {
+      using var results = searcher.Get();
+      foreach (ManagementObject item in results) using (item) {
         var name = Convert.ToString(item["Name"]) ?? "";
         if (!Relevant.Any(term => name.Contains(term, StringComparison.OrdinalIgnoreCase))) continue;
         devices.Add(new PnpDevice(name, Convert.ToString(item["Status"]) ?? "Unknown", Convert.ToString(item["PNPDeviceID"]) ?? "", Convert.ToString(item["Service"])));

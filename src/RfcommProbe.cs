@@ -45,6 +45,7 @@ internal static class RfcommProbe
                 }
                 catch (Exception error) { failure = $"0x{error.HResult:X8}: {error.Message}"; }
             }
+            using var _rfcommService = service;
             object? obex = service == null ? null : await ObexHandshakeAsync(service, obexTarget);
             return new { profile = name, serviceVisible = true, serviceHandleGranted = service != null, deviceCount = devices.Count, devices = information, remoteHost = service?.ConnectionHostName?.DisplayName, remoteService = service?.ConnectionServiceName, obex, failureCode = service == null ? "access_denied_or_unavailable" : null, failureMessage = service == null ? failure ?? "Windows enumerated the profile but did not grant a service handle." : null };
         }

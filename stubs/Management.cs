@@ -27,10 +27,15 @@ public sealed class ManagementObjectSearcher(string queryString) : IDisposable
     public void Dispose() { }
 }
 
-public sealed class ManagementObjectCollection(IList<ManagementObject> items) : ReadOnlyCollection<ManagementObject>(items);
-
-public sealed class ManagementObject(Dictionary<string, string?> properties)
+public sealed class ManagementObjectCollection(IList<ManagementObject> items) : ReadOnlyCollection<ManagementObject>(items), IDisposable
 {
+    public void Dispose() { }
+}
+
+public sealed class ManagementObject(Dictionary<string, string?> properties) : IDisposable
+{
+    public void Dispose() { }
+
     public object? this[string propertyName] =>
         properties.TryGetValue(propertyName, out var value) ? value : throw new ManagementException("Not found");
 }
