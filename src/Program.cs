@@ -143,7 +143,7 @@ internal static class Program
                 case "speech.dictate":
                     try
                     {
-                        var deviceId = request.Payload?.GetProperty("deviceId").GetString();
+                        var deviceId = request.Payload?.TryGetProperty("deviceId", out var id) == true ? id.GetString() : null;
                         await WriteAsync(writer, IpcResponse.Success(request.Id,
                             await SpeechDictation.CaptureAsync(deviceId, partial => WriteAsync(writer,
                                 IpcResponse.Progress(request.Id, partial)))));
@@ -160,13 +160,15 @@ internal static class Program
                 case "audio.test":
                     try
                     {
-                        var deviceId = request.Payload?.GetProperty("deviceId").GetString();
+                        var deviceId = request.Payload?.TryGetProperty("deviceId", out var id) == true ? id.GetString() : null;
                         await WriteAsync(writer, IpcResponse.Success(request.Id, await SpeechDictation.TestAsync(deviceId)));
                     }
                     catch (Exception error) { await WriteAsync(writer, IpcResponse.Failure(request.Id, "audio_test_failed", error.Message)); }
                     break;
                 case "message.send":
-                    var outgoing = request.Payload is null ? null : JsonSerializer.Deserialize<OutgoingMessage>(request.Payload.Value, Json);
+                    OutgoingMessage? outgoing;
+                    try { outgoing = request.Payload is null ? null : JsonSerializer.Deserialize<OutgoingMessage>(request.Payload.Value, Json); }
+                    catch (JsonException) { outgoing = null; }
                     if (outgoing is null || string.IsNullOrWhiteSpace(outgoing.Recipient) || string.IsNullOrWhiteSpace(outgoing.Body))
                         await WriteAsync(writer, IpcResponse.Failure(request.Id, "invalid_message", "Recipient and message body are required."));
                     else
