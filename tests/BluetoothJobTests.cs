@@ -8,7 +8,7 @@ public class BluetoothJobTests
         new { devices = new[] { new { id, name = "iPhone", address = "A4C3F0851E2B", connected, services, phone } } };
 
     [Fact]
-    public async Task SnapshotTakesBatteryFromTheAepPropertyThenGattThenHandsFree()
+    public async Task SnapshotTakesEachIPhonesOwnBatteryFromTheAepPropertyThenGattThenHandsFree()
     {
         var (exit, snapshot) = await Native.RunAsync(new
         {
@@ -16,20 +16,27 @@ public class BluetoothJobTests
             {
                 new { id = "classic", name = "iPhone A", address = "A1", connected = true, batteryLife = 80, services = new[] { "111F" }, phone = new { battery = 20 } },
                 new { id = "le", name = "iPhone B", address = "B2", le = true, connected = true, gattBattery = 55 },
+                new { id = "le2", name = "iPhone C", address = "C3", le = true, connected = true, gattBattery = 35 },
             },
             pnp = new[] { new { Name = "Apple Mobile Device USB", Status = "OK", PNPDeviceID = @"USB\VID_05AC&PID_12A8\01", Service = "usbaapl64" } },
         }, "--snapshot");
         Assert.Equal(0, exit);
         var rows = snapshot.GetProperty("peripherals");
-        Assert.Equal([80, 55], rows.EnumerateArray().Select(row => row.GetProperty("battery").GetInt32()));
+        Assert.Equal([80, 55, 35], rows.EnumerateArray().Select(row => row.GetProperty("battery").GetInt32()));
         Assert.Equal("A1".PadLeft(12, '0'), rows[0].GetProperty("deviceAddress").GetString());
         Assert.Equal("bluetooth-le", rows[1].GetProperty("source").GetString());
         Assert.Equal("usb", rows[0].GetProperty("transport").GetString());
 
-        await using var native = await Native.ServeAsync(Phone("hfp", ["111F"], new { battery = 47 }));
-        var row = (await native.SendAsync("device.presentation")).Result().GetProperty("peripherals")[0];
-        Assert.Equal(40, row.GetProperty("battery").GetInt32());
-        Assert.False(row.GetProperty("hfpReported").GetBoolean());
+        // Two hands-free iPhones, and an Apple keyboard on USB that is no iPhone.
+        await using var native = await Native.ServeAsync(new
+        {
+            devices = new[] { "A1", "B2" }.Select((address, index) => new { id = address, name = "iPhone " + address, address, connected = true, services = new[] { "111F" }, phone = new { battery = 47 + 40 * index } }),
+            pnp = new[] { new { Name = "Apple Magic Keyboard", Status = "OK", PNPDeviceID = @"USB\VID_05AC&PID_024F\02", Service = "HidUsb" } },
+        });
+        rows = (await native.SendAsync("device.presentation")).Result().GetProperty("peripherals");
+        Assert.Equal([40, 80], rows.EnumerateArray().Select(row => row.GetProperty("battery").GetInt32()));
+        Assert.False(rows[0].GetProperty("hfpReported").GetBoolean());
+        Assert.False(rows[0].GetProperty("batteryPlusCharging").GetBoolean());
     }
 
     [Fact]
@@ -106,6 +113,7 @@ public class BluetoothJobTests
     {
         await using (var native = await Native.ServeAsync(Phone("off", ["1132", "112F"], new { showNotifications = false, syncContacts = false })))
         {
+            Assert.Equal("invalid_message", (await native.SendAsync("message.send", new { recipient = 5, body = "hi" })).Error());
             Assert.Equal("invalid_recipient", (await native.SendAsync("message.send", new { recipient = "12", body = "hi" })).Error());
             Assert.Equal("map_notifications_disabled", (await native.SendAsync("messages.sync")).Error());
             Assert.Equal("pbap_contacts_disabled", (await native.SendAsync("contacts.sync")).Error());

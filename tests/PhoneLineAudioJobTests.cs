@@ -92,8 +92,12 @@ public class PhoneLineAudioJobTests
     public async Task DictationHearsSpeechThenAsksForTheWhisperModel()
     {
         await using var native = await Native.ServeAsync(new { microphones = new[] { new { id = "tone", name = "Tone", wav = ToneWav(), @default = true } } });
-        var dictated = await native.SendAsync("speech.dictate", new { deviceId = "tone" });
-        Assert.Equal("dictation_failed", dictated.Error());
-        Assert.Contains("model", dictated.GetProperty("error").GetProperty("message").GetString(), StringComparison.OrdinalIgnoreCase);
+        // Without a device id, dictation takes the default microphone.
+        foreach (var payload in new object[] { new { deviceId = "tone" }, new { } })
+        {
+            var dictated = await native.SendAsync("speech.dictate", payload);
+            Assert.Equal("dictation_failed", dictated.Error());
+            Assert.Contains("model", dictated.GetProperty("error").GetProperty("message").GetString(), StringComparison.OrdinalIgnoreCase);
+        }
     }
 }
